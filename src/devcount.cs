@@ -258,9 +258,11 @@ namespace _09SE_CFG
             }
             Fortschritt progress = new Fortschritt();
             progress.Show(this);
-            m_dev.writeConfig(m_nif, progress, true);
-            showDevs();
-            showFields();
+            if (m_dev.writeConfig(m_nif, progress, true))
+            {
+                showDevs();
+                showFields();
+            }
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
-using _09SE_CFG;
 using Xunit;
 
 namespace _09SE_CFG.Tests

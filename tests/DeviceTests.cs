@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;
-using _09SE_CFG;
 using DeviceStandIn;
 using Xunit;
 

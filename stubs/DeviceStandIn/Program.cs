@@ -100,13 +100,13 @@ namespace DeviceStandIn
     /// Runs the devices on one thread. The shared socket on 255.255.255.255:30718 takes only the
     /// broadcasts, so a request to an address that no device has stays unanswered; each device
     /// with a loopback IP answers unicast requests on its own socket. A device without one answers
-    /// a search from m_out, so its records can't be read.
+    /// a search from m_out, which reads nothing, so its records can't be read.
     /// </summary>
     public class StandIn
     {
         public List<Device> m_devices = new List<Device>();
         Socket m_shared = open(IPAddress.Broadcast);
-        Socket m_out = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        Socket m_out = open(IPAddress.Loopback);
         Thread m_thread;
         volatile bool m_stop;
 

@@ -403,6 +403,8 @@ namespace _09SE_CFG
         }
         public void setMac(byte[] mac)
         {
+            if (m_rxRec4 == null)
+                return;
             m_rxRec4[8] = mac[0];
             m_rxRec4[9] = mac[1];
             m_rxRec4[10] = mac[2];
@@ -544,7 +546,7 @@ namespace _09SE_CFG
             for (int i = 0; i < 2; i++)
             {
                 if (m_rxAK[6 + i] == 0)
-                    retval += "00";
+                    retval = "00" + retval;
                 else
                     retval = m_rxAK[6 + i].ToString("X") + retval;
                 if (i < 1)
@@ -780,6 +782,12 @@ namespace _09SE_CFG
             if(m_rxRec0 == null)
             {
                 return writeIP(nif, progress, read);
+            }
+            // Without record 4 nothing is sent, so the device is not left half written.
+            if (m_rxRec4 == null)
+            {
+                progress.setText(Resource1.ERROR, true);
+                return false;
             }
                 
             // The first four bytes are overwritten with the write command header, replacing the

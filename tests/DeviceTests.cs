@@ -66,6 +66,20 @@ namespace _09SE_CFG.Tests
         }
 
         [Fact]
+        public void write_sendsNothingWhenRecord4WasNotRead()
+        {
+            m_main.search(m_lo);
+            Dev dev = m_main.m_devs[2];
+            // As after readConfig timed out on record 4.
+            dev.m_rxRec4 = null;
+            Assert.True(dev.setPort("4001"));
+            dev.setMac(new byte[] { 0x02, 0x00, 0x00, 0x00, 0x01, 0x09 });
+            Assert.False(dev.writeConfig(m_lo, new Fortschritt(), true));
+            m_main.search(m_lo);
+            Assert.Equal("10002", m_main.m_devs[2].getPort());
+        }
+
+        [Fact]
         public void write_newIPAndMacAreFoundAfterTheReboot()
         {
             m_main.search(m_lo);

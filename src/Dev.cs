@@ -207,7 +207,7 @@ namespace _09SE_CFG
         {
             if (m_rxRec0 == null)
                 return "";
-            int i = (int)m_rxRec0[21];
+            int i = m_rxRec0[21];
             // A code past the end of the table shows "?" rather than throwing.
             if(i < lantronixBaud.Length)
                 return "" + lantronixBaud[i];
@@ -503,8 +503,7 @@ namespace _09SE_CFG
         }
         public String getDescr()
         {
-            bool ok = m_ok;
-            if (!ok)
+            if (!m_ok)
                 return "";
             String s = "";
             // The description starts at offset 37 of record 4. The padding spaces are trimmed

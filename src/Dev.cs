@@ -910,8 +910,7 @@ namespace _09SE_CFG
             bcbuf[3] = (byte)(ip.GetAddressBytes()[3] | (255 - mask.GetAddressBytes()[3]));
             IPAddress bcaddr = new IPAddress(bcbuf);
 
-            IPAddress bcc = new IPAddress(new byte[] { 255, 255, 255, 255 });
-            IPEndPoint bcep = new IPEndPoint(bcc, 30718);
+            IPEndPoint bcep = new IPEndPoint(IPAddress.Broadcast, 30718);
 
             m_main.m_soc.ReceiveTimeout = 500;
             m_main.m_soc.Blocking = true;
@@ -924,12 +923,7 @@ namespace _09SE_CFG
 
             progress.setProgress(20, Resource1.SetIP);
 
-            byte[] ipbytes = new byte[4];
-            ipbytes[0] = m_newIP[0];
-            ipbytes[1] = m_newIP[1];
-            ipbytes[2] = m_newIP[2];
-            ipbytes[3] = m_newIP[3];
-            IPAddress newIP = new IPAddress(ipbytes);
+            IPAddress newIP = new IPAddress(m_newIP);
             m_ep = new IPEndPoint(newIP, 30718);
 
             bool retval = true;
